@@ -162,7 +162,7 @@ namespace CalraNia.HDVR
 		[RadlMethod(3, "Stop Recording on one or more cameras")]
 		[UnrealizedArgument(3, "Device Instance", "deviceId", true, false, "The Device ID, which represents the IP Address of the server whose camera(s) you wish to modify",
 			"/devices/names/values?deviceId={DeviceInstance}&start=0&pagesize=100&format=json")]
-		[UnrealizedArgument(3, "Camera Ids", "cameraNames", true, true, "The Ids of the camera(s) you wish to enable recording",
+		[UnrealizedArgument(3, "Camera Ids", "cameraIds", true, true, "The Ids of the camera(s) you wish to enable recording",
 			"/devices/cameras/names/values?deviceId={DeviceInstance}&start=0&pagesize=100&format=json")]
 		[FixedArgument(3, "Recording=false")]
 		[UnrealizedArgument(2, "Device Instance", "deviceId", true, false, "The Device ID, which represents the IP Address of the server whose camera(s) you wish to modify",
