@@ -347,7 +347,7 @@ namespace Infinias.EAC.RuleAction.Discovery
 
 	public class CreatePendingContract
 	{
-		private const string View = "<div style=\"background:$BackgroundColor$ url($Watermark$)\"><p>$ProgressMessage$</p>" +
+		private const string View = "<div style=\"background-color:$BackgroundColor$; background-image:url('$Watermark$')\"><p>$ProgressMessage$</p>" +
 			"<form method=\"post\" action=\"$ProgressMethod$\"><input type=\"hidden\" name=\"PendingDeviceId\" value=\"$PendingDeviceId$\"/></form>" +
 			"<script>setTimeout(function () { document.forms[document.forms.length - 1].submit(); }, $RefreshRate$);</script></div>";
 

@@ -25,7 +25,7 @@ namespace Infinias.EAC.RuleAction
 		/// <summary>Loads the plug-in exported as "CalraNia" from the folder and starts its controllers' discovery.</summary>
 		public WebServer(string pluginFolder)
 		{
-			var plugins = new CompositionContainer(new DirectoryCatalog(pluginFolder)).GetExportedValues<IWebServerPlugin>("CalraNia");
+			var plugins = new CompositionContainer(new DirectoryCatalog(Path.GetFullPath(pluginFolder))).GetExportedValues<IWebServerPlugin>("CalraNia");
 			_controllers = plugins.SelectMany(p => p.Controllers).ToList();
 			foreach (IDeviceDiscovery discovery in _controllers.OfType<IDeviceDiscovery>())
 			{
