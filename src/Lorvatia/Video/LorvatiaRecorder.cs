@@ -5,7 +5,6 @@ using System.Text;
 using System.Threading;
 using Infinias.EAC.RuleAction.Discovery;
 using log4net;
-using Infinias.EAC.RuleAction.Discovery;
 
 namespace Lorvatia.Video
 {
@@ -187,21 +186,21 @@ namespace Lorvatia.Video
                 return failure.ToString(format);
             }
 
-            int Id = -1;
+            int triggerId = -1;
             bool trigger_exists = true;
             try
             {
                 _logger.DebugFormat("Looking to see if trigger {0} already exists on the server", data.Overlay);
-                Id = FindTrigger(data.Overlay);
+                triggerId = FindTrigger(data.Overlay);
             }
             catch (Exception)
             {
                 _logger.Debug("Trigger not found, creating new Trigger");
                 trigger_exists = false;
-                Id = CreateTrigger(data.Overlay);
+                triggerId = CreateTrigger(data.Overlay);
             }
 
-            if (Id < 0)
+            if (triggerId < 0)
             {
                 error = string.Format("Failed to create a soft trigger for {0}", data.Overlay);
                 _logger.ErrorFormat(error);
@@ -212,20 +211,20 @@ namespace Lorvatia.Video
             {
                 foreach (uint cameraId in data.CameraIds)
                 {
-                    _logger.DebugFormat("Linking camera {0} to trigger Id {1}", cameraId, Id);
-                    evAPI.Library.EVAPI_LinkRecording(_evHandle, Id, cameraId, data.PreAlarm, data.PostAlarm, 1);
+                    _logger.DebugFormat("Linking camera {0} to trigger Id {1}", cameraId, triggerId);
+                    evAPI.Library.EVAPI_LinkRecording(_evHandle, triggerId, cameraId, data.PreAlarm, data.PostAlarm, 1);
                     evAPI.Library.EVAPI_Select(_evHandle, 1000);
                 }
             }
-            evAPI.Library.EVAPI_SetSoftTrigger(_evHandle, Id, 1);
+            evAPI.Library.EVAPI_SetSoftTrigger(_evHandle, triggerId, 1);
             evAPI.Library.EVAPI_Select(_evHandle, 1000);
 
             Thread thread;
             try
             {
-                thread = _durationThreads[Id];
-                this._abortEvents[Id].Set();
-                _logger.DebugFormat("Killing off previous soft trigger operation for trigger Id {0}", Id);
+                thread = _durationThreads[triggerId];
+                this._abortEvents[triggerId].Set();
+                _logger.DebugFormat("Killing off previous soft trigger operation for trigger Id {0}", triggerId);
                 thread.Join(5000);
             }
             catch
@@ -234,7 +233,7 @@ namespace Lorvatia.Video
 
 
             List<int> trigger_ids = new List<int>();
-            trigger_ids.Add(Id);
+            trigger_ids.Add(triggerId);
 
             if (data.CameraNames.Count > 0)
             {
@@ -253,11 +252,11 @@ namespace Lorvatia.Video
                 return failure.ToString(format);
             }
 
-            _logger.DebugFormat("Creating thread to manage recording for trigger {0}", Id);
-            this._abortEvents[Id] = new AutoResetEvent(false);
-            this._durationThreads[Id] = new Thread(SoftTriggerRefresh);
-            this._durationThreads[Id].IsBackground = true;
-            this._durationThreads[Id].Start(new DurationElapsedContract(Id, data.Duration, this._abortEvents[Id]));
+            _logger.DebugFormat("Creating thread to manage recording for trigger {0}", triggerId);
+            this._abortEvents[triggerId] = new AutoResetEvent(false);
+            this._durationThreads[triggerId] = new Thread(SoftTriggerRefresh);
+            this._durationThreads[triggerId].IsBackground = true;
+            this._durationThreads[triggerId].Start(new DurationElapsedContract(triggerId, data.Duration, this._abortEvents[triggerId]));
 
             var success = new CamerasReturnData(true, guid, error);
             return success.ToString(format);
@@ -383,9 +382,9 @@ namespace Lorvatia.Video
                         evAPI.Library.EVAPI_SetSoftTrigger(_evHandle, data.TriggerId, 0);
                         evAPI.Library.EVAPI_Select(_evHandle, 1000);
                         _logger.DebugFormat("Stop recording Trigger {0}", data.TriggerId);
-                        var A = _cameras.FirstOrDefault(t => t.TriggerIds.Contains(data.TriggerId));
-                        if (A != null)
-                            _cameras.Remove(A);
+                        var cameras = _cameras.FirstOrDefault(t => t.TriggerIds.Contains(data.TriggerId));
+                        if (cameras != null)
+                            _cameras.Remove(cameras);
                         else
                             _logger.ErrorFormat("Error Stopping Recording: Could not find Camera List for Trigger Id {0}", data.TriggerId);
                     }
@@ -404,7 +403,7 @@ namespace Lorvatia.Video
         public string StopRecording(CamerasFormData data, string format)
         {
             Guid guid = Guid.Empty;
-            CamerasList temp = null;
+            CamerasList cameras = null;
             _logger.Debug("StopRecording called");
 
             foreach (CamerasList c in _cameras)
@@ -413,7 +412,7 @@ namespace Lorvatia.Video
                 {
                     if (c.Equals(new CamerasList(data.CameraNames)))
                     {
-                        temp = c;
+                        cameras = c;
                         break;
                     }
                 }
@@ -421,32 +420,32 @@ namespace Lorvatia.Video
                 {
                     if (c.Equals(new CamerasList(data.CameraIds)))
                     {
-                        temp = c;
+                        cameras = c;
                         break;
                     }
                 }
             }
-            if (temp != null)
+            if (cameras != null)
             {
-                guid = temp.Guid;
+                guid = cameras.Guid;
             }
             if (guid != Guid.Empty)
             {
-                _cameras.Remove(temp);
+                _cameras.Remove(cameras);
             }
 
             if (guid == Guid.Empty)
             {
                 string error = string.Format("Error: no record request exists for recorder '{0}'", IPAddress);
 
-                var failure1 = new CamerasReturnData(false, guid, error);
-                return failure1.ToString(format);
+                var failure = new CamerasReturnData(false, guid, error);
+                return failure.ToString(format);
             }
-            foreach (int Id in temp.TriggerIds)
+            foreach (int triggerId in cameras.TriggerIds)
             {
                 try
                 {
-                    this._abortEvents[Id].Set();
+                    this._abortEvents[triggerId].Set();
                 }
                 catch (Exception)
                 {
