@@ -21,7 +21,7 @@ namespace CalraNia.HDVR
 
         #region IWebServerPlugin
 
-        public IList<HttpServer.MVC.Controllers.RequestController> Controllers { get { return _controllers; } }
+        public IList<RequestController> Controllers { get { return _controllers; } }
 
         #endregion
     }

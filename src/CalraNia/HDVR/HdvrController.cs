@@ -191,18 +191,17 @@ namespace CalraNia.HDVR
 		public string GetHdvrConfigurationPage()
 		{
 			DeviceIdContract idContract = _serializer.Deserialize<DeviceIdContract>(Request.QueryString.ToString(true), WebSerializer.SerializeFormat.UrlEncoded);
-			LorvatiaRecorderContract personContract;
+			LorvatiaRecorderContract contract;
 			try
 			{
 				LorvatiaRecorder recorder = GetDeviceFromId(idContract);
-				personContract = new LorvatiaRecorderContract(recorder);
-				return personContract.RenderPage(_configFile);
+				contract = new LorvatiaRecorderContract(recorder);
+				return contract.RenderPage(_configFile);
 			}
 			catch (Exception ex)
 			{
 				Logfile.ErrorFormat("Error retrieving contract for request {0}: {1}", Request.QueryString.ToString(true),
 					ex.Message);
-				personContract = null;
 			}
 			return CustomConfigurationBase<LorvatiaRecorderContract, LorvatiaRecorder>.HttpError404;
 		}
@@ -277,8 +276,8 @@ namespace CalraNia.HDVR
 					catch
 					{
 						// It already exists!  Kill the previous thread and reassign it
-						CreatePendingContractContainer<LorvatiaRecorderContract> prevIndex = _deviceCreateDictionary[id];
-						prevIndex.Thread.Abort();
+						CreatePendingContractContainer<LorvatiaRecorderContract> previousContainer = _deviceCreateDictionary[id];
+						previousContainer.Thread.Abort();
 						Thread.Sleep(1000);
 						_deviceCreateDictionary.Remove(id);
 						_deviceCreateDictionary.Add(id, container);
@@ -325,8 +324,7 @@ namespace CalraNia.HDVR
 
 				recorder.SetCredentials(new Credentials(container.DeviceContract.Username, container.DeviceContract.Password));
 
-				List<NameValuePair> nvps = new List<NameValuePair>();
-				nvps = recorder.GetCameraNames();
+				List<NameValuePair> nvps = recorder.GetCameraNames();
 				if (nvps.Count > 0)
 				{
 					IOConfiguration configuration = new IOConfiguration(nvps);
