@@ -4,7 +4,7 @@ using Xunit;
 
 namespace CalraNia.HDVR.Tests
 {
-	/// <summary>The recording jobs of the HdvrController (rule actions), on a recorder of the evAPI stand-in.</summary>
+	/// <summary>Starting and stopping recording through the HdvrController (rule actions), on a recorder of the evAPI stand-in.</summary>
 	public class RecordingTests : ServerTest
 	{
 		private readonly string _id;

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace CalraNia.HDVR.Tests
 {
-	/// <summary>The recorder set-up jobs of the HdvrController, against the evAPI stand-in.</summary>
+	/// <summary>Setting up recorders through the HdvrController, against the evAPI stand-in.</summary>
 	public class SetupTests : ServerTest
 	{
 		private JArray Recorders(string query = "")
